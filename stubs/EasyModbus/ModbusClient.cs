@@ -35,7 +35,6 @@ namespace EasyModbus
         public void Connect()
         {
             System.Net.IPAddress address = System.Net.IPAddress.Parse(this.IPAddress);
-            this.tcpClient?.Close();
             TcpClient client = new TcpClient(address.AddressFamily);
             IAsyncResult result = client.BeginConnect(address, this.Port, null, null);
             if (!result.AsyncWaitHandle.WaitOne(this.ConnectionTimeout))
@@ -54,6 +53,7 @@ namespace EasyModbus
             }
             client.ReceiveTimeout = this.ConnectionTimeout;
             client.SendTimeout = this.ConnectionTimeout;
+            this.tcpClient?.Close();
             this.tcpClient = client;
             this.Connected = true;
         }
