@@ -85,7 +85,7 @@ namespace WpfApp1
                 try
                 {
                     this.reglista.Items.Clear();
-                    registers = this.modbusClient.ReadInputRegisters(0, 28);
+                    registers = this.modbusClient.ReadInputRegisters(0, head.Length);
                     for (int i = 0; i < registers.Length; i++)
                     {
                         if (i < 8)
